@@ -31,7 +31,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             this.Context = Context;
         }
 
-        public async Task<IActionResult> KitMariaRegistro(string CuitLogin, string CuitDespa, string Pass, string UserId, RolAutoLogin Rol = RolAutoLogin.MER, string TokenLogin = null, ServicioAutoLogin Servicio = ServicioAutoLogin.Transporte)
+        public async Task<IActionResult> KitMariaRegistro(string CuitLogin, string CuitDespa, string Pass, string UserId, RolAutoLogin Rol = RolAutoLogin.APOD, string TokenLogin = null, ServicioAutoLogin Servicio = ServicioAutoLogin.kitmariaregistro)
         {
             UserMariaLogin CurrentUser = null;
             AfipScrapper afipScrapper = null;
@@ -58,11 +58,11 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 {
                     string m = $"Error while getting app {Servicio} from AFIP, result: {JsonConvert.SerializeObject(AppResult)}";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.ErrorApp, m);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.FailedToGetApp, m);
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
-                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.TransporteIntegrado || Servicio == ServicioAutoLogin.CTGIntegrado);
+                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 var app = AppResult.ParsedResponse?.ResponseObject;
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
 
@@ -76,7 +76,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 {
                     string m = $"El rol {Rol} no estaba en la lista del combo. Roles del combo: {string.Join(", ", listRolApp)}";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.ErrorRolDespaNotInRolCombo, m);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.InvalidComboRol, m);
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
@@ -89,7 +89,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 {
                     string m = "Failed to retrieve location after final POST.";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.Result ?? LoginEventType.GeneralError, null);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null);
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
@@ -101,13 +101,13 @@ namespace Privenex.LoginAfipWebV2.Controllers
             catch (Exception ex)
             {
                 Logger.LogError(ex, "KitMariaRegistro error.");
-                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.Result ?? LoginEventType.GeneralError, null, ex);
+                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
                 return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
 
         public async Task<IActionResult> GetOperadoresComboKit(string CuitLogin = null, string Pass = null, string TokenLogin = null,
-            string UserId = "External", ServicioAutoLogin Servicio = ServicioAutoLogin.Transporte)
+            string UserId = "External", ServicioAutoLogin Servicio = ServicioAutoLogin.kitmariaregistro)
         {
             UserMariaLogin CurrentUser = null;
             AfipScrapper afipScrapper = null;
@@ -128,17 +128,17 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 var SessionInfoResult = TryGetSessionInfo(CuitLogin, Pass, TokenLogin, SessionApi, CurrentUser, out ObjectResult ErrorResult);
                 if (ErrorResult != null) return ErrorResult;
 
-                var AppResult = SessionApi.GetApp(CuitLogin, Servicio.ToString(), Pass, service: true);
+                var AppResult = SessionApi.GetApp(CuitLogin, Servicio.ToString(), Pass, KillOnFail: true);
 
                 if (AppResult == null || AppResult.ParsedResponse?.StatusCode != HttpStatusCode.OK)
                 {
                     string m = $"Error while getting app {Servicio} from AFIP, result: {JsonConvert.SerializeObject(AppResult)}";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.ErrorApp, m);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.FailedToGetApp, m);
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
-                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.TransporteIntegrado || Servicio == ServicioAutoLogin.CTGIntegrado);
+                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 var app = AppResult.ParsedResponse?.ResponseObject;
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
 
@@ -157,13 +157,13 @@ namespace Privenex.LoginAfipWebV2.Controllers
             catch (Exception ex)
             {
                 Logger.LogError(ex, "GetOperadoresComboKit error.");
-                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.Result ?? LoginEventType.GeneralError, null, ex);
+                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
                 return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
 
         public async Task<IActionResult> KitDelegado(string CuitDespa, string CuitLogin = null, string Pass = null, string TokenLogin = null, string UserId = "External",
-            ServicioAutoLogin Servicio = ServicioAutoLogin.Transporte)
+            ServicioAutoLogin Servicio = ServicioAutoLogin.kitmariaregistro)
         {
             UserMariaLogin CurrentUser = null;
             AfipScrapper afipScrapper = null;
@@ -193,19 +193,19 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 var SessionInfoResult = TryGetSessionInfo(CuitLogin, Pass, TokenLogin, SessionApi, CurrentUser, out ObjectResult ErrorResult);
                 if (ErrorResult != null) return ErrorResult;
 
-                var AppResult = SessionApi.GetApp(CuitLogin, Servicio.ToString(), Pass, service: true);
+                var AppResult = SessionApi.GetApp(CuitLogin, Servicio.ToString(), Pass, KillOnFail: true);
 
                 if (AppResult == null || AppResult.ParsedResponse?.StatusCode != HttpStatusCode.OK)
                 {
                     string m = $"Error while getting app {Servicio} from AFIP, result: {JsonConvert.SerializeObject(AppResult)}";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.ErrorApp, m);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.FailedToGetApp, m);
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
                 var app = AppResult.ParsedResponse?.ResponseObject;
 
-                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.TransporteIntegrado || Servicio == ServicioAutoLogin.CTGIntegrado);
+                afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
 
                 IEnumerable<string> listOpsDespa = new List<string>();
@@ -230,7 +230,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             catch (Exception ex)
             {
                 Logger.LogError(ex, "KitDelegado error.");
-                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.Result ?? LoginEventType.GeneralError, null, ex);
+                LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
                 return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
@@ -248,7 +248,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 {
                     string m = $"Couldn't get session info for CUIT {CuitLogin}, can't proceed. You can provide the CuitLogin and Pass parameters to this endpoint if you have the credentials.";
                     Logger.LogError(m);
-                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.NeedLoginCuit, null);
+                    LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.SessionNotFound, null);
                     ErrorResult = BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
                 else
@@ -258,7 +258,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                     {
                         string m = $"Couldn't get session info for CUIT {CuitLogin}, and failed to login using the provided credentials.";
                         Logger.LogError(m);
-                        LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.NeedLoginCuit, null);
+                        LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.SessionNotFound, null);
                         ErrorResult = BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                     }
                     else
@@ -271,7 +271,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             return SessionInfoResult;
         }
 
-        private void LoginEvent(string Action, UserMariaLogin User, LoginEventType? EventType = LoginEventType.GeneralError, string EventMessage = null, Exception ex = null)
+        private void LoginEvent(string Action, UserMariaLogin User, LoginEventType? EventType = LoginEventType.Unknown, string EventMessage = null, Exception ex = null)
         {
             var DbUser = User != null && User.RegValue != null ? Context.Users.FirstOrDefault(x => x.RegValue == User.RegValue) ?? User : null;
 
@@ -281,7 +281,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             {
                 User = DbUser,
                 EventMessage = "Action: " + Action + ". " + Message,
-                EventType = EventType.HasValue ? EventType.Value : LoginEventType.GeneralError,
+                EventType = EventType.HasValue ? EventType.Value : LoginEventType.Unknown,
                 ExceptionDetails = ex != null ? "Message: " + ex.Message + ". Stack: " + ex.StackTrace : null
             });
 
@@ -308,7 +308,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             else
             {
                 // Manually do upsert
-                Context.Entry(CurrentUser).CurrentValues.SetValues(CurrentUser);
+                Context.Entry(CurrentUser).CurrentValues.SetValues(new UserMariaLogin { RegValue = Id, CUIT = CuitLogin, Operador = CuitDespa, Pass = Pass });
 
                 Context.Entry(CurrentUser).Property(x => x.CreatedAt).IsModified = false;
                 await Context.SaveChangesAsync();
