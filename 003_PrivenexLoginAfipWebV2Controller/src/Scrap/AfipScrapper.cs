@@ -59,17 +59,16 @@ namespace Privenex.LoginAfipWebV2.Scrap
             SeIngresoOperador = false;
             ListRolApp = null;
             ListRolIngresado = null;
+            LocationUrl = null;
             ListComboOperadores = this.Options("cboOperador").Keys.ToList();
             if (!ListComboOperadores.Any())
             {
                 this.LoginResult = LoginEventType.NoComboCuit;
-                LocationUrl = null;
                 return;
             }
             if (!ListComboOperadores.Contains(CuitDespa))
             {
                 this.LoginResult = LoginEventType.InvalidComboCuit;
-                LocationUrl = null;
                 return;
             }
 
