@@ -1,6 +1,7 @@
 using Privenex.LoginAfipMaria.Model;
 using Privenex.LoginAfipWebV2.Models;
 using Privenex.Scrap.SessionManager.Client;
+using Privenex.JaldeMex.CoreLib.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -10,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Xunit;
@@ -166,6 +168,18 @@ namespace Privenex.LoginAfipWebV2.Tests
             var Again = Api.RemoveSessionByCuit("20444444445");
             Assert.Equal(HttpStatusCode.NotFound, Again.ParsedResponse.StatusCode);
             Assert.NotNull(Again.WrappedException);
+
+            var Html = new AfipSessionApiResponse<string>(new WebException("Bad Gateway", null, WebExceptionStatus.ProtocolError, new HtmlErrorPage()));
+            Assert.Null(Html.ParsedResponse);
+            Assert.Contains("502 Bad Gateway", Html.ExceptionBodyText);
+        }
+
+        /// <summary>
+        /// An HTTP error whose body is a proxy's HTML page, not the session manager's JSON.
+        /// </summary>
+        private class HtmlErrorPage : WebResponse
+        {
+            public override Stream GetResponseStream() => new MemoryStream(Encoding.UTF8.GetBytes("<html><body>502 Bad Gateway</body></html>"));
         }
     }
 }

@@ -3,6 +3,7 @@ using Privenex.LoginAfipWebV2.Helpers;
 using Privenex.LoginAfipWebV2.Models;
 using Privenex.LoginAfipWebV2.Scrap;
 using Privenex.Scrap.AfipShared.CoreLib;
+using Privenex.Scrap.AfipShared.CoreLib.Models;
 using Privenex.Scrap.SessionManager.Client;
 using Privenex.JaldeMex.CoreLib;
 using Privenex.JaldeMex.CoreLib.Models;
@@ -65,6 +66,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 var app = AppResult.ParsedResponse?.ResponseObject;
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
+                if (errorAfip != null) throw new ScrapLoginException(errorAfip);
 
                 afipScrapper.GetServiciosAfip(CuitDespa, Rol.ToString(), "DESP", out bool seIngresoOperador,
                     out IEnumerable<string> listComboOperadores,
@@ -141,6 +143,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 var app = AppResult.ParsedResponse?.ResponseObject;
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
+                if (errorAfip != null) throw new ScrapLoginException(errorAfip);
 
                 var comboItems = new Dictionary<string, string>();
                 try
@@ -207,6 +210,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
 
                 afipScrapper = new AfipScrapper(Logger, Servicio == ServicioAutoLogin.kitmariaregw10 || Servicio == ServicioAutoLogin.kitmariaoficw10);
                 afipScrapper.PostTokenSignToServiceUrl(app.AppSelected.servicio.url, (app.ServiceCredential.token, app.ServiceCredential.sign), out string errorAfip);
+                if (errorAfip != null) throw new ScrapLoginException(errorAfip);
 
                 IEnumerable<string> listOpsDespa = new List<string>();
                 try
@@ -220,6 +224,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 catch (Exception ex)
                 { 
                     Logger.LogWarning(ex, "");
+                    throw;
                 }
 
                 if (listOpsDespa.Any(x => x == CuitDespa))
@@ -242,7 +247,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
 
             var SessionInfoResult = SessionApi.GetSessionInfo(CuitLogin);
 
-            if (SessionInfoResult == null || SessionInfoResult.ParsedResponse.StatusCode != HttpStatusCode.OK || SessionInfoResult?.ParsedResponse?.ResponseObject == null)
+            if (SessionInfoResult == null || SessionInfoResult.ParsedResponse?.StatusCode != HttpStatusCode.OK || SessionInfoResult?.ParsedResponse?.ResponseObject == null)
             {
                 if (string.IsNullOrWhiteSpace(CuitLogin) || string.IsNullOrWhiteSpace(Pass))
                 {
@@ -254,7 +259,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                 else
                 {
                     var Login = SessionApi.Login(CuitLogin, Pass, TokenLogin);
-                    if (Login == null || Login.ParsedResponse.StatusCode != HttpStatusCode.OK)
+                    if (Login == null || Login.ParsedResponse?.StatusCode != HttpStatusCode.OK)
                     {
                         string m = $"Couldn't get session info for CUIT {CuitLogin}, and failed to login using the provided credentials.";
                         Logger.LogError(m);

@@ -33,7 +33,14 @@ namespace Privenex.JaldeMex.CoreLib.Models
                 using (StreamReader Reader = new StreamReader(BodyStream))
                 {
                     this.ExceptionBodyText = Reader.ReadToEnd();
-                    this.ParsedResponse = JsonConvert.DeserializeObject<ApiResponseWrapper<T>>(this.ExceptionBodyText);
+                    try
+                    {
+                        this.ParsedResponse = JsonConvert.DeserializeObject<ApiResponseWrapper<T>>(this.ExceptionBodyText);
+                    }
+                    catch (JsonException)
+                    {
+                        // An error body that is not JSON (a proxy's HTML page) stays in ExceptionBodyText only.
+                    }
                 }
             }
         }

@@ -49,7 +49,7 @@ namespace Privenex.Scrap.SessionManager.Client
                 using (WebClient Client = new WebClient())
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    string Response = Client.DownloadString($"{this.ApiUrl}/AfipSession/Login?Cuit={Cuit}&Password={System.Uri.EscapeDataString(Password ?? string.Empty)}&Token={Token}&Id={Id}&Captcha={Captcha}");
+                    string Response = Client.DownloadString($"{this.ApiUrl}/AfipSession/Login?Cuit={Cuit}&Password={System.Uri.EscapeDataString(Password ?? string.Empty)}&Token={System.Uri.EscapeDataString(Token ?? string.Empty)}&Id={Id}&Captcha={System.Uri.EscapeDataString(Captcha ?? string.Empty)}");
                     return new AfipSessionApiResponse<ResponseAfip>(Response);
                 }
             }
@@ -66,7 +66,7 @@ namespace Privenex.Scrap.SessionManager.Client
                 using (WebClient Client = new WebClient())
                 {
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    string Response = Client.DownloadString($"{this.ApiUrl}/AfipSession/GetApp?Cuit={Cuit}&Service={Service}&Password={System.Uri.EscapeDataString(Password ?? string.Empty)}&Token={Token}&KillOnFail={KillOnFail}");
+                    string Response = Client.DownloadString($"{this.ApiUrl}/AfipSession/GetApp?Cuit={Cuit}&Service={System.Uri.EscapeDataString(Service ?? string.Empty)}&Password={System.Uri.EscapeDataString(Password ?? string.Empty)}&Token={System.Uri.EscapeDataString(Token ?? string.Empty)}&KillOnFail={KillOnFail}");
                     return new AfipSessionApiResponse<ResponseAppAfip>(Response);
                 }
             }

@@ -9,7 +9,7 @@ namespace Privenex.Scrap.SessionManager.Client
     {
         public string Id { get; set; }
         public string Cuit { get; set; }
-        public AfipSession Afip { get; }
+        public AfipSession Afip { get; set; }
         public DateTime CreationDate { get; set; }
         public DateTime LastRefresh { get; set; }
         public int RefreshCount { get; set; }
