@@ -95,7 +95,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
                     return BadRequest(new ApiResponseWrapper<object>(m, HttpStatusCode.BadRequest));
                 }
 
-                Response.StatusCode = 302;
+                Response.StatusCode = StatusCodes.Status302Found;
                 Response.Headers.Add("Location", locationUrl);
                 LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, LoginEventType.Success, null);
                 return Ok(new ApiResponseWrapper<object>("OK", HttpStatusCode.OK, locationUrl));
@@ -104,7 +104,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             {
                 Logger.LogError(ex, "KitMariaRegistro error.");
                 LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
-                return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
 
@@ -161,7 +161,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             {
                 Logger.LogError(ex, "GetOperadoresComboKit error.");
                 LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
-                return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
 
@@ -236,7 +236,7 @@ namespace Privenex.LoginAfipWebV2.Controllers
             {
                 Logger.LogError(ex, "KitDelegado error.");
                 LoginEvent(MethodBase.GetCurrentMethod().GetDeclaringName(), CurrentUser, afipScrapper?.LoginResult ?? LoginEventType.Unknown, null, ex);
-                return StatusCode(500, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
+                return StatusCode(StatusCodes.Status500InternalServerError, new ApiResponseWrapper<object>(ex.Message, HttpStatusCode.InternalServerError));
             }
         }
 
